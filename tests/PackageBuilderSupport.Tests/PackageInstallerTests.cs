@@ -123,7 +123,7 @@ namespace PackageBuilderSupport.Tests
         {
             PackageInstaller installer = Installer(Package("main_1.0_all.nipkg"));
             installer.Dispose();
-            Assert.True(installer.StartPackageInstallerBuild(out Task export, Path.Combine(this.m_Dir, "out"), false));
+            Assert.False(installer.StartPackageInstallerBuild(out Task export, Path.Combine(this.m_Dir, "out"), false));
             Assert.Null(export);
             installer.getErrors(out string[] errors);
             Assert.Equal(new[] { "No package manager session is open." }, errors);
