@@ -77,16 +77,31 @@ namespace PackageBuilderSupport.Tests
             }
         }
 
+        // Holds the export at its first progress report until the test lets it go on.
+        private class GateContext : SynchronizationContext
+        {
+            internal readonly SemaphoreSlim Gate = new SemaphoreSlim(0);
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                this.Gate.Wait();
+                base.Post(d, state);
+            }
+        }
+
         [Fact]
         public void AbortCancelsTheBuild()
         {
-            string output = Path.Combine(this.m_Dir, "out");
             using (PackageInstaller installer = Installer(Package("main_1.0_all.nipkg")))
             {
-                installer.StartPackageInstallerBuild(out Task first, output, false);
-                installer.PollPackageInstallerBuild(ref first, true, out _, out _, out _, out _);
-                Task.WhenAny(first).Wait();
-                Assert.True(installer.StartPackageInstallerBuild(out Task export, output, false));
+                installer.AddInlineDependency(Package("extra_1.0_all.nipkg"), false);
+                GateContext context = new GateContext();
+                SynchronizationContext previous = SynchronizationContext.Current;
+                SynchronizationContext.SetSynchronizationContext(context);
+                Assert.True(installer.StartPackageInstallerBuild(out Task export, Path.Combine(this.m_Dir, "out"), false));
+                SynchronizationContext.SetSynchronizationContext(previous);
+                installer.PollPackageInstallerBuild(ref export, true, out _, out _, out _, out _);
+                context.Gate.Release(3);
                 Assert.False(installer.FinalizePackageInstallerBuild(export, 30));
                 installer.PollPackageInstallerBuild(ref export, false, out _, out _, out bool completed, out bool cancelled);
                 Assert.True(completed);
